@@ -129,7 +129,7 @@ static class Program
     // =================================================================
     static void MettreAJour()
     {
-        const string pageVersion = "https://maj.example/version.json";
+        string pageVersion = Config.AdresseMiseAJour;
         if (string.IsNullOrEmpty(pageVersion))
         {
             Message("Cette copie de l'Atelier Mise en Page n'a pas d'adresse de mise à jour." +
@@ -317,5 +317,8 @@ static class Config
 {
     public const string Version = "1.2.0";
     // Adresse du fichier de version :
-    public const string AdresseMiseAJour = "https://maj.example/version.json";
+    // ATELIER_MAJ_ADRESSE, si elle est définie, la remplace (serveur d'essai sur cet
+    // ordinateur) ; vide, cette copie n'a pas d'adresse de mise à jour.
+    public static readonly string AdresseMiseAJour =
+        Environment.GetEnvironmentVariable("ATELIER_MAJ_ADRESSE") ?? "https://maj.example/version.json";
 }
