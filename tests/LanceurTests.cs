@@ -108,20 +108,23 @@ public class LanceurTests
         Assert.False(File.Exists(Exe + ".nouveau"));
     }
 
+    const string Local = "http://127.0.0.1:{0}/version.json";
+
+    // Sans version, aucun serveur n'écoute sur le port.
     [Theory]
-    [InlineData("1.2.0", "AtelierMiseEnPage.exe", true, "Vous avez déjà la dernière version (1.2.0).")]
-    [InlineData("2", "AtelierMiseEnPage.exe", true, "le fichier de version est incomplet.")]
-    [InlineData("1.3.0", "http://maj.example/AtelierMiseEnPage.exe", true, "le téléchargement doit se faire en https.")]
-    [InlineData("1.3.0", "AtelierMiseEnPage.exe", false, "le fichier téléchargé est abîmé.")]
-    [InlineData(null, null, true, "Impossible de joindre le serveur de mise à jour.")]
-    [InlineData("", null, true, "n'a pas d'adresse de mise à jour.")]
-    public void RefuseLaMiseAJour(string? version, string? url, bool bonneEmpreinte, string attendu)
+    [InlineData(Local, "1.2.0", "AtelierMiseEnPage.exe", true, "Vous avez déjà la dernière version (1.2.0).")]
+    [InlineData(Local, "2", "AtelierMiseEnPage.exe", true, "le fichier de version est incomplet.")]
+    [InlineData(Local, "1.3.0", "http://maj.example/AtelierMiseEnPage.exe", true, "le téléchargement doit se faire en https.")]
+    [InlineData(Local, "1.3.0", "AtelierMiseEnPage.exe", false, "le fichier téléchargé est abîmé.")]
+    [InlineData(Local, null, null, true, "Impossible de joindre le serveur de mise à jour.")]
+    [InlineData("", null, null, true, "n'a pas d'adresse de mise à jour.")]
+    public void RefuseLaMiseAJour(string adresse, string? version, string? url, bool bonneEmpreinte, string attendu)
     {
         int port = PortLibre();
-        using var serveur = url == null ? null : Servir(port, version!, url,
-            bonneEmpreinte ? Empreinte(NouvelExe) : Empreinte(new byte[1]), NouvelExe);
+        using var serveur = version == null ? null : Servir(port, version, url!,
+            Empreinte(bonneEmpreinte ? NouvelExe : new byte[1]), NouvelExe);
 
-        string trace = Lancer(version == "" ? "" : $"http://127.0.0.1:{port}/version.json", "atelier-maj:go");
+        string trace = Lancer(string.Format(adresse, port), "atelier-maj:go");
 
         Assert.Contains(attendu, trace);
         Assert.Equal(File.ReadAllBytes(Construit), File.ReadAllBytes(Exe));
