@@ -71,6 +71,8 @@ public class LanceurTests
         return port;
     }
 
+    const string Local = "http://127.0.0.1:{0}/version.json";
+
     // Serveur de mise à jour d'essai sur 127.0.0.1 : version.json, puis le nouvel exe.
     static HttpListener Servir(int port, string version, string url, string empreinte, byte[] exe)
     {
@@ -91,7 +93,7 @@ public class LanceurTests
         return serveur;
     }
 
-    static byte[] NouvelExe => File.ReadAllBytes(Construit).Concat(Encoding.UTF8.GetBytes("1.3.0")).ToArray();
+    static readonly byte[] NouvelExe = File.ReadAllBytes(Construit).Concat(Encoding.UTF8.GetBytes("1.3.0")).ToArray();
     static string Empreinte(byte[] octets) => Convert.ToHexString(SHA256.HashData(octets)).ToLowerInvariant();
 
     [Fact]
@@ -100,15 +102,13 @@ public class LanceurTests
         int port = PortLibre();
         using var serveur = Servir(port, "1.3.0", "AtelierMiseEnPage.exe", Empreinte(NouvelExe), NouvelExe);
 
-        string trace = Lancer($"http://127.0.0.1:{port}/version.json", "atelier-maj:go");
+        string trace = Lancer(string.Format(Local, port), "atelier-maj:go");
 
         Assert.Contains("La version 1.3.0 est installée", trace);
         Assert.Equal(NouvelExe, File.ReadAllBytes(Exe));
         Assert.Equal(File.ReadAllBytes(Construit), File.ReadAllBytes(Exe + ".ancien"));
         Assert.False(File.Exists(Exe + ".nouveau"));
     }
-
-    const string Local = "http://127.0.0.1:{0}/version.json";
 
     // Sans version, aucun serveur n'écoute sur le port.
     [Theory]
