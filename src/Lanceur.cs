@@ -209,9 +209,10 @@ static class Program
             // .ancien; the next normal start deletes it in NettoyerAncienneVersion. The previous
             // .ancien is removed first because File.Move fails if the target exists.
             File.Move(CeFichier, ancien); // .exe verrouillé pendant l'exécution : on le renomme
-            // If this move fails, the program sits under .ancien and CeFichier is missing until
-            // the user restores it; the finally block then deletes the downloaded file.
-            File.Move(nouveau, CeFichier);
+            // If this move fails, the program goes back under its name before the error is shown;
+            // the finally block then deletes the downloaded file.
+            try { File.Move(nouveau, CeFichier); }
+            catch { File.Move(ancien, CeFichier); throw; }
             Message("La version " + derniere + " est installée.\n\n" +
                     "L'Atelier s'ouvre dans une nouvelle fenêtre : vous pouvez fermer l'ancienne.",
                 MessageBoxIcon.Information);
